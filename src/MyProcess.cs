@@ -232,12 +232,14 @@ namespace jalreNor
         {
             DeviceConnected = false;
             upgradeProperty.Connect = false;
+            UpdateConnectedState(false);
         }
 
         private static void DeviceOnConnected()
         {
             DeviceConnected = true;
             upgradeProperty.Connect = true;
+            UpdateConnectedState(true);
         }
 
 

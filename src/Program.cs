@@ -10,6 +10,7 @@ namespace jalreNor
         static void Main(string[] args)
         {
             MyProcess.GetUpgradeStatus += ShowStatus;
+            MyProcess.UpdateConnectedState += connected => Console.WriteLine(connected ? "Connected" : "Disconnected");
             ShowFileList();
             MyProcess.Init();
 

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -117,8 +118,19 @@ namespace jalreNor.Tests
         {
             WaitIdle();
             Environment.SetEnvironmentVariable("STANDIN_FW_VERSION", "2.0.0");
-            MyProcess.Reload();
-            WaitIdle();
+            ConcurrentQueue<bool> states = new ConcurrentQueue<bool>();
+            Action<bool> connected = states.Enqueue;
+            MyProcess.UpdateConnectedState += connected;
+            try
+            {
+                MyProcess.Reload();
+                WaitIdle();
+                Assert.Equal(new[] { false, true }, states.ToArray());
+            }
+            finally
+            {
+                MyProcess.UpdateConnectedState -= connected;
+            }
         }
     }
 }
