@@ -6,14 +6,14 @@ namespace UsbHid.USB.Classes.Messaging
     public class CommandMessage
     {
         /// <summary>
-        /// The command byte first, then the 63 parameter bytes, zero-padded.
+        /// The command byte first, then the 63 parameter bytes.
         /// </summary>
         internal readonly byte[] Report = new byte[64];
 
         public CommandMessage(byte command, byte[] parameters)
         {
             Report[0] = command;
-            Array.Copy(parameters, 0, Report, 1, Math.Min(parameters.Length, 63));
+            Array.Copy(parameters, 0, Report, 1, 63);
         }
     }
 }
