@@ -99,7 +99,7 @@ namespace UsbHid
         private void Execute(JObject command)
         {
             string name = (string)command["command"];
-            int packetNumber = (int?)command["packetNumber"] ?? 0;
+            int packetNumber = (int)command["packetNumber"];
             switch (name)
             {
                 case "Common_GetFwVersion":

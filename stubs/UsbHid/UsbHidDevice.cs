@@ -57,7 +57,7 @@ namespace UsbHid
         {
             if (IsDeviceConnected)
             {
-                Board.Instance.Receive((byte[])msg.Report.Clone());
+                Board.Instance.Receive(msg.Report);
             }
         }
 
