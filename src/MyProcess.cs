@@ -188,9 +188,11 @@ namespace jalreNor
         static int ReConnectedCount = 100;
         public static void MainProcess(CancellationToken ct)
         {
-            try
+            while (!ct.IsCancellationRequested)
             {
-                while (!ct.IsCancellationRequested)
+                // A fault in one pass, such as Connect or a status subscriber throwing, is caught
+                // here so that the loop goes on polling.
+                try
                 {
                     ReConnectedCount++;
                     // ReConnectedCount starts at 100, so the first connect attempt comes after 100
@@ -219,12 +221,12 @@ namespace jalreNor
                         upgradeProperty.OK = t2.IsCompleted;
                     }
                     GetUpgradeStatus(upgradeProperty);
-                    Thread.Sleep(10);
                 }
-            }
-            catch (Exception)
-            {
+                catch (Exception)
+                {
 
+                }
+                Thread.Sleep(10);
             }
         }
 
@@ -543,10 +545,10 @@ namespace jalreNor
                 // Percentage of bytes already sent: 512 of 1000 gives 51. It stays below 100 in
                 // the loop and reaches 100 only on success.
                 upgradeProperty.Progress = (int)((float)i / data.Length * 100f);
-                CommandByteSend(tmp);
-                // CommandByteSend leaves Status untouched, so it is cleared here before waiting
-                // for this block's reply.
+                // CommandByteSend leaves Status untouched, so it is cleared here before the block
+                // goes out, and a reply that comes back at once is not lost.
                 upgradeProperty.Status = ProcessState.IDEL;
+                CommandByteSend(tmp);
                 ss.SetMS(tmTimeOut);
                 while (upgradeProperty.Status == ProcessState.IDEL)
                 {

@@ -54,15 +54,28 @@ namespace jalreNor.Tests
         [Fact]
         public void Init_ConnectsAndPublishesTheBoardVersion()
         {
+            // A subscriber that throws once must not end the polling loop.
+            bool thrown = false;
+            Action<MyProcess.UpgradeProperty> failing = p =>
+            {
+                if (!thrown)
+                {
+                    thrown = true;
+                    throw new InvalidOperationException("subscriber failed");
+                }
+            };
             MyProcess.UpgradeProperty published = null;
             Action<MyProcess.UpgradeProperty> status = p => published = p;
+            MyProcess.GetUpgradeStatus += failing;
             MyProcess.GetUpgradeStatus += status;
             try
             {
                 WaitFor(() => published != null && published.Connect && published.Version == BoardVersion());
+                Assert.True(thrown);
             }
             finally
             {
+                MyProcess.GetUpgradeStatus -= failing;
                 MyProcess.GetUpgradeStatus -= status;
             }
         }
