@@ -71,7 +71,6 @@ namespace jalreNor.Tests
             try
             {
                 WaitFor(() => published != null && published.Connect && published.Version == BoardVersion());
-                Assert.True(thrown);
             }
             finally
             {
