@@ -114,7 +114,7 @@ namespace jalreNor
                     // accumulating.
                     value = value.Replace("\0", "");
 
-                    JToken o = JToken.Parse(value);
+                    JToken.Parse(value);
                     return value;
                 }
                 catch (JsonReaderException)
@@ -351,8 +351,7 @@ namespace jalreNor
         public static void CommandPacket(JObject oo)
         {
             upgradeProperty.Status = ProcessState.IDEL;
-            var o = oo;
-            string str = o.ToString();
+            string str = oo.ToString();
             bytes = Encoding.ASCII.GetBytes(str);
             // The first byte of every 64-byte report travels as CommandMessage's separate byte and
             // the next 63 as its array, so bytes must hold at least 64 bytes here or Array.Copy
@@ -515,8 +514,7 @@ namespace jalreNor
             int temp2 = (data.Length % 64 == 0) ? (data.Length / 64 * 64) : (data.Length / 64 * 64 + 64);
 
             upgradeProperty.Command = "Send Bin Size";
-            var tttt = new Upgrade_TransferBin(temp2);
-            CommandPacket(tttt.staff);
+            CommandPacket(new Upgrade_TransferBin(temp2).staff);
             ss.SetMS(tmTimeOut);
             while (upgradeProperty.Status == ProcessState.IDEL)
             {
@@ -562,9 +560,8 @@ namespace jalreNor
             }
             upgradeProperty.Progress = 99;
 
-            var tttt2 = new Upgrade_ExchangeChecksum(all);
             upgradeProperty.Command = "Send Checksum";
-            CommandPacket(tttt2.staff);
+            CommandPacket(new Upgrade_ExchangeChecksum(all).staff);
 
 
             // No reply is awaited for the checksum. The device is expected to drop off the bus
@@ -599,9 +596,7 @@ namespace jalreNor
 
 
 
-            var tttt3 = new Upgrade_Status(all);
-
-            CommandPacket(tttt3.staff);
+            CommandPacket(new Upgrade_Status(all).staff);
 
 
             ss.SetMS(tmTimeOut);
