@@ -63,10 +63,10 @@ namespace jalreNor
                     result_string = "";
                     net_i_status = JsonConvert.DeserializeObject<MyPacket>(result);
 
-                    MyPacketVersion type_data = JsonConvert.DeserializeObject<MyPacketVersion>(result);
-                    if (type_data.stringData != null)
+                    MyPacketVersion versionPacket = JsonConvert.DeserializeObject<MyPacketVersion>(result);
+                    if (versionPacket.stringData != null)
                     {
-                        upgradeProperty.Version = type_data.stringData;
+                        upgradeProperty.Version = versionPacket.stringData;
                         // After a failed upgrade Command holds "Upgrade fail ! Factory reset!", so
                         // a later version reply marks the status FAIL instead of OK.
                         if (upgradeProperty.Command.Contains("fail"))
@@ -348,10 +348,10 @@ namespace jalreNor
 
 
 
-        public static void CommandPacket(JObject oo)
+        public static void CommandPacket(JObject packet)
         {
             upgradeProperty.Status = ProcessState.IDEL;
-            string str = oo.ToString();
+            string str = packet.ToString();
             bytes = Encoding.ASCII.GetBytes(str);
             // The first byte of every 64-byte report travels as CommandMessage's separate byte and
             // the next 63 as its array, so bytes must hold at least 64 bytes here or Array.Copy
@@ -366,11 +366,11 @@ namespace jalreNor
 
             CommandMessage msg = new CommandMessage(tmp, tmpary);
             Device.SendMessage(msg);
-            Myticks ss = new Myticks();
-            ss.SetMS(tmTimeOut);
+            Myticks timer = new Myticks();
+            timer.SetMS(tmTimeOut);
             while (true)
             {
-                if (ss.TimeUp())
+                if (timer.TimeUp())
                 {
                     upgradeProperty.Command = "Command Time Out";
                     break;
@@ -440,11 +440,11 @@ namespace jalreNor
                 upgradeProperty.Status = ProcessState.IDEL;
                 result_string = "";
                 CommandPacket(new Upgrade_GetVersion().staff);
-                Myticks eq = new Myticks();
-                eq.SetMS(tmTimeOut);
+                Myticks versionTimer = new Myticks();
+                versionTimer.SetMS(tmTimeOut);
                 while (upgradeProperty.Status == ProcessState.IDEL)
                 {
-                    if (eq.TimeUp())
+                    if (versionTimer.TimeUp())
                     {
                         return;
                     }
@@ -461,12 +461,12 @@ namespace jalreNor
             result_string = "";
             CommandPacket(new Upgreade_EraseRom().staff);
 
-            Myticks ss = new Myticks();
+            Myticks timer = new Myticks();
             upgradeProperty.Command = "Erase Rom";
-            ss.SetMS(tmTimeOut);
+            timer.SetMS(tmTimeOut);
             while (upgradeProperty.Status == ProcessState.IDEL)
             {
-                if (ss.TimeUp())
+                if (timer.TimeUp())
                 {
                     upgradeProperty.Command = "Erase Rom Time Out";
                     return;
@@ -479,10 +479,10 @@ namespace jalreNor
             // that command.
             CommandPacket(new Upgreade_EraseRom().staff);
             upgradeProperty.Command = "Wait Erase Rom";
-            ss.SetMS(tmTimeOut);
+            timer.SetMS(tmTimeOut);
             while (upgradeProperty.Status == ProcessState.IDEL)
             {
-                if (ss.TimeUp())
+                if (timer.TimeUp())
                 {
                     upgradeProperty.Command = "Wait Erase Time Out";
                     return;
@@ -498,27 +498,27 @@ namespace jalreNor
 
             string path = Path.GetFullPath(upgradeProperty.SelectedPath);
             byte[] data = File.ReadAllBytes(path);
-            byte[] tmp = new byte[64];
+            byte[] block = new byte[64];
 
             // 16-bit byte sum that wraps modulo 65536. For example, 300 bytes of 0xFF give 76500 -
             // 65536 = 10964. The zero padding of the last block adds nothing.
-            ushort all = 0;
+            ushort checksum = 0;
             foreach (var i in data)
             {
-                all += i;
+                checksum += i;
             }
 
 
             // Image size rounded up to a whole number of 64-byte blocks: 1000 becomes 1024 and
             // 1024 stays 1024. An empty file gives 0 and sends no blocks.
-            int temp2 = (data.Length % 64 == 0) ? (data.Length / 64 * 64) : (data.Length / 64 * 64 + 64);
+            int binLength = (data.Length % 64 == 0) ? (data.Length / 64 * 64) : (data.Length / 64 * 64 + 64);
 
             upgradeProperty.Command = "Send Bin Size";
-            CommandPacket(new Upgrade_TransferBin(temp2).staff);
-            ss.SetMS(tmTimeOut);
+            CommandPacket(new Upgrade_TransferBin(binLength).staff);
+            timer.SetMS(tmTimeOut);
             while (upgradeProperty.Status == ProcessState.IDEL)
             {
-                if (ss.TimeUp())
+                if (timer.TimeUp())
                 {
                     upgradeProperty.Command = "Send Bin Size Time Out";
                     return;
@@ -529,14 +529,14 @@ namespace jalreNor
 
             for (int i = 0; i < data.Length; i += 64)
             {
-                tmp = new byte[64];
+                block = new byte[64];
                 if ((data.Length - i) < 64)
                 {
-                    Array.Copy(data, i, tmp, 0, (data.Length - i));
+                    Array.Copy(data, i, block, 0, (data.Length - i));
                 }
                 else
                 {
-                    Array.Copy(data, i, tmp, 0, 64);
+                    Array.Copy(data, i, block, 0, 64);
                 }
 
                 upgradeProperty.Command = "Write(" + i.ToString() + ")";
@@ -546,11 +546,11 @@ namespace jalreNor
                 // CommandByteSend leaves Status untouched, so it is cleared here before the block
                 // goes out, and a reply that comes back at once is not lost.
                 upgradeProperty.Status = ProcessState.IDEL;
-                CommandByteSend(tmp);
-                ss.SetMS(tmTimeOut);
+                CommandByteSend(block);
+                timer.SetMS(tmTimeOut);
                 while (upgradeProperty.Status == ProcessState.IDEL)
                 {
-                    if (ss.TimeUp())
+                    if (timer.TimeUp())
                     {
                         upgradeProperty.Command = "Write Bin " + i.ToString() + " Time Out";
                         return;
@@ -561,16 +561,16 @@ namespace jalreNor
             upgradeProperty.Progress = 99;
 
             upgradeProperty.Command = "Send Checksum";
-            CommandPacket(new Upgrade_ExchangeChecksum(all).staff);
+            CommandPacket(new Upgrade_ExchangeChecksum(checksum).staff);
 
 
             // No reply is awaited for the checksum. The device is expected to drop off the bus
             // within tmTimeOut and reappear within 15 s.
             upgradeProperty.Status = ProcessState.OK;
-            ss.SetMS(tmTimeOut);
+            timer.SetMS(tmTimeOut);
             while (DeviceConnected)
             {
-                if (ss.TimeUp())
+                if (timer.TimeUp())
                 {
                     upgradeProperty.Command = "Wait Time Out";
                     return;
@@ -579,14 +579,14 @@ namespace jalreNor
             }
             upgradeProperty.Command = "Wait Power ON";
 
-            ss.SetMS(15000);
+            timer.SetMS(15000);
 
             // Reconnection only happens through MainProcess calling Connect, so this wait depends
             // on the polling loop still running.
             while (DeviceConnected == false)
             {
 
-                if (ss.TimeUp())
+                if (timer.TimeUp())
                 {
                     upgradeProperty.Command = "Wait Power On Time Out";
                     return;
@@ -596,14 +596,14 @@ namespace jalreNor
 
 
 
-            CommandPacket(new Upgrade_Status(all).staff);
+            CommandPacket(new Upgrade_Status(checksum).staff);
 
 
-            ss.SetMS(tmTimeOut);
+            timer.SetMS(tmTimeOut);
 
             while (upgradeProperty.Status == ProcessState.IDEL)
             {
-                if (ss.TimeUp())
+                if (timer.TimeUp())
                 {
                     upgradeProperty.Command = "Get Upgrade Status Time Out";
                     return;
@@ -648,7 +648,7 @@ namespace jalreNor
         public class Upgrade_TransferBin
         {
             public JObject staff = new JObject();
-            public Upgrade_TransferBin(int l)
+            public Upgrade_TransferBin(int length)
             {
                 staff.Add(new JProperty("source", "1111"));
                 staff.Add(new JProperty("destination", "2222"));
@@ -656,14 +656,14 @@ namespace jalreNor
                 staff.Add(new JProperty("packetNumber", 2));
                 staff.Add(new JProperty("command", "Upgrade_TransferBin"));
                 staff.Add(new JProperty("action", "Null"));
-                staff.Add(new JProperty("length", l));
+                staff.Add(new JProperty("length", length));
             }
         }
 
         public class Upgrade_ExchangeChecksum
         {
             public JObject staff = new JObject();
-            public Upgrade_ExchangeChecksum(UInt16 l)
+            public Upgrade_ExchangeChecksum(UInt16 checksum)
             {
                 staff.Add(new JProperty("source", "1111"));
                 staff.Add(new JProperty("destination", "2222"));
@@ -671,13 +671,13 @@ namespace jalreNor
                 staff.Add(new JProperty("packetNumber", 3));
                 staff.Add(new JProperty("command", "Upgrade_ExchangeChecksum"));
                 staff.Add(new JProperty("action", "Null"));
-                staff.Add(new JProperty("checksum", l));
+                staff.Add(new JProperty("checksum", checksum));
             }
         }
         public class Upgrade_Status
         {
             public JObject staff = new JObject();
-            public Upgrade_Status(UInt16 l)
+            public Upgrade_Status(UInt16 checksum)
             {
                 staff.Add(new JProperty("source", "1111"));
                 staff.Add(new JProperty("destination", "2222"));
