@@ -29,10 +29,10 @@ namespace jalreNor
         /// <summary>
         /// Payload bytes per report after the leading byte, which makes 64 in all.
         /// </summary>
-        private const int totalByte = 63;
+        private const int payloadLength = 63;
         static byte[] bytes;
-        static byte tmp;
-        static byte[] tmpary;
+        static byte firstByte;
+        static byte[] payload;
         static MyPacket net_i_status;
 
         static uint sendIndex = 0;
@@ -355,16 +355,16 @@ namespace jalreNor
             bytes = Encoding.ASCII.GetBytes(str);
             // The first byte of every 64-byte report travels as CommandMessage's separate byte and
             // the next 63 as its array, so bytes must hold at least 64 bytes here or Array.Copy
-            // throws. Each report after this one is sent by sesend in the loop below, and
+            // throws. Each report after this one is sent by SendNextReport in the loop below, and
             // sendIndex returning to 0 marks the last one. For a 150-byte string, the reports
             // cover bytes 0-63, then 64-127, then 128-149 with zero padding.
-            tmp = bytes[sendIndex++];
-            tmpary = new byte[totalByte];
-            Array.Copy(bytes, sendIndex, tmpary, 0, totalByte);
-            sendIndex += totalByte;
+            firstByte = bytes[sendIndex++];
+            payload = new byte[payloadLength];
+            Array.Copy(bytes, sendIndex, payload, 0, payloadLength);
+            sendIndex += payloadLength;
 
 
-            CommandMessage msg = new CommandMessage(tmp, tmpary);
+            CommandMessage msg = new CommandMessage(firstByte, payload);
             Device.SendMessage(msg);
             Myticks timer = new Myticks();
             timer.SetMS(tmTimeOut);
@@ -381,34 +381,34 @@ namespace jalreNor
                 }
                 else if (sendIndex < bytes.Length)
                 {
-                    sesend();
+                    SendNextReport();
                 }
             }
         }
 
-        private static void sesend()
+        private static void SendNextReport()
         {
-            tmp = 0;
-            tmpary = new byte[totalByte];
+            firstByte = 0;
+            payload = new byte[payloadLength];
             if (bytes.Length > sendIndex && sendIndex != 0)
             {
-                // Up to 64 remaining bytes fit in one report. The zero-filled tail of tmpary pads
+                // Up to 64 remaining bytes fit in one report. The zero-filled tail of payload pads
                 // the final report.
-                if (bytes.Length - sendIndex <= totalByte + 1)
+                if (bytes.Length - sendIndex <= payloadLength + 1)
                 {
-                    tmp = bytes[sendIndex++];
-                    Array.Copy(bytes, sendIndex, tmpary, 0, bytes.Length - sendIndex);
+                    firstByte = bytes[sendIndex++];
+                    Array.Copy(bytes, sendIndex, payload, 0, bytes.Length - sendIndex);
                     sendIndex = 0;
                 }
                 else
                 {
-                    tmp = bytes[sendIndex++];
-                    Array.Copy(bytes, sendIndex, tmpary, 0, totalByte);
-                    sendIndex += totalByte;
+                    firstByte = bytes[sendIndex++];
+                    Array.Copy(bytes, sendIndex, payload, 0, payloadLength);
+                    sendIndex += payloadLength;
                 }
 
 
-                CommandMessage msg = new CommandMessage(tmp, tmpary);
+                CommandMessage msg = new CommandMessage(firstByte, payload);
                 Device.SendMessage(msg);
             }
         }
@@ -421,11 +421,11 @@ namespace jalreNor
                 Console.WriteLine("Command Byte Send Length Fail");
                 return;
             }
-            tmp = b[0];
-            tmpary = new byte[totalByte];
-            Array.Copy(b, 1, tmpary, 0, totalByte);
+            firstByte = b[0];
+            payload = new byte[payloadLength];
+            Array.Copy(b, 1, payload, 0, payloadLength);
 
-            CommandMessage msg = new CommandMessage(tmp, tmpary);
+            CommandMessage msg = new CommandMessage(firstByte, payload);
             Device.SendMessage(msg);
         }
 
