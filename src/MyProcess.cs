@@ -15,15 +15,15 @@ namespace jalreNor
     public static class MyProcess
     {
         static CancellationTokenSource cts = new CancellationTokenSource();
-        static CancellationTokenSource cts2 = new CancellationTokenSource();
+        static CancellationTokenSource readBinCts = new CancellationTokenSource();
         /// <summary>
         /// The empty default handlers let both events be raised with no subscribers.
         /// </summary>
         public static event Action<bool> UpdateConnectedState = delegate (bool _para) { };
         public static event Action<UpgradeProperty> GetUpgradeStatus = delegate (UpgradeProperty _para) { };
 
-        static Task t;
-        static Task t2;
+        static Task mainTask;
+        static Task readBinTask;
         public static UsbHidDevice Device;
 
         /// <summary>
@@ -33,7 +33,7 @@ namespace jalreNor
         static byte[] bytes;
         static byte firstByte;
         static byte[] payload;
-        static MyPacket net_i_status;
+        static MyPacket lastReply;
 
         static uint sendIndex = 0;
 
@@ -61,7 +61,7 @@ namespace jalreNor
                 try
                 {
                     result_string = "";
-                    net_i_status = JsonConvert.DeserializeObject<MyPacket>(result);
+                    lastReply = JsonConvert.DeserializeObject<MyPacket>(result);
 
                     MyPacketVersion versionPacket = JsonConvert.DeserializeObject<MyPacketVersion>(result);
                     if (versionPacket.stringData != null)
@@ -75,15 +75,15 @@ namespace jalreNor
                             return;
                         }
                     }
-                    Console.WriteLine(net_i_status.ToString());
+                    Console.WriteLine(lastReply.ToString());
 
-                    if (net_i_status.result == "fail")
+                    if (lastReply.result == "fail")
                     {
                         Console.WriteLine("Write Bin Error");
                     }
                     // Any complete reply sets OK, even one whose result is "fail". ReadBinFile's
                     // waits only detect that a reply arrived, and the final result is read from
-                    // net_i_status.
+                    // lastReply.
                     upgradeProperty.Status = ProcessState.OK;
                 }
                 catch
@@ -149,8 +149,8 @@ namespace jalreNor
 
         public static void Run()
         {
-            t = new Task(() => MainProcess(cts.Token));
-            t.Start();
+            mainTask = new Task(() => MainProcess(cts.Token));
+            mainTask.Start();
         }
 
         public static void WriteBin()
@@ -158,15 +158,15 @@ namespace jalreNor
             // While a task is still running, a pending version request (flag 1) is set back to 0.
             // MainProcess then asks again on later passes and the query starts once the task has
             // finished.
-            if (t2 != null && !t2.IsCompleted)
+            if (readBinTask != null && !readBinTask.IsCompleted)
             {
                 if (FlagGetVersion == 1)
                     FlagGetVersion = 0;
             }
             else
             {
-                t2 = new Task(() => ReadBinFile(cts2.Token));
-                t2.Start();
+                readBinTask = new Task(() => ReadBinFile(readBinCts.Token));
+                readBinTask.Start();
             }
         }
 
@@ -215,10 +215,10 @@ namespace jalreNor
                         WriteBin();
                     }
                     
-                    if (t2 != null)
+                    if (readBinTask != null)
                     {
                         // OK mirrors whether the last ReadBinFile task has finished.
-                        upgradeProperty.OK = t2.IsCompleted;
+                        upgradeProperty.OK = readBinTask.IsCompleted;
                     }
                     GetUpgradeStatus(upgradeProperty);
                 }
@@ -613,7 +613,7 @@ namespace jalreNor
 
 
 
-            if (net_i_status.result == "fail")
+            if (lastReply.result == "fail")
             {
                 upgradeProperty.Status = ProcessState.FAIL;
                 upgradeProperty.Command = "Upgrade fail ! Factory reset!";
