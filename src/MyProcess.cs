@@ -439,7 +439,7 @@ namespace jalreNor
             {
                 upgradeProperty.Status = ProcessState.IDEL;
                 result_string = "";
-                CommandPacket(new Upgrade_GetVersion().staff);
+                CommandPacket(new Upgrade_GetVersion().packet);
                 Myticks versionTimer = new Myticks();
                 versionTimer.SetMS(tmTimeOut);
                 while (upgradeProperty.Status == ProcessState.IDEL)
@@ -459,7 +459,7 @@ namespace jalreNor
             upgradeProperty.Progress = 0;
             upgradeProperty.Status = ProcessState.IDEL;
             result_string = "";
-            CommandPacket(new Upgreade_EraseRom().staff);
+            CommandPacket(new Upgreade_EraseRom().packet);
 
             Myticks timer = new Myticks();
             upgradeProperty.Command = "Erase Rom";
@@ -477,7 +477,7 @@ namespace jalreNor
             // Erase is sent a second time, and this time the code waits for its reply before the
             // image is read. CommandPacket resets Status to IDEL, so each wait is for the reply to
             // that command.
-            CommandPacket(new Upgreade_EraseRom().staff);
+            CommandPacket(new Upgreade_EraseRom().packet);
             upgradeProperty.Command = "Wait Erase Rom";
             timer.SetMS(tmTimeOut);
             while (upgradeProperty.Status == ProcessState.IDEL)
@@ -514,7 +514,7 @@ namespace jalreNor
             int binLength = (data.Length % 64 == 0) ? (data.Length / 64 * 64) : (data.Length / 64 * 64 + 64);
 
             upgradeProperty.Command = "Send Bin Size";
-            CommandPacket(new Upgrade_TransferBin(binLength).staff);
+            CommandPacket(new Upgrade_TransferBin(binLength).packet);
             timer.SetMS(tmTimeOut);
             while (upgradeProperty.Status == ProcessState.IDEL)
             {
@@ -561,7 +561,7 @@ namespace jalreNor
             upgradeProperty.Progress = 99;
 
             upgradeProperty.Command = "Send Checksum";
-            CommandPacket(new Upgrade_ExchangeChecksum(checksum).staff);
+            CommandPacket(new Upgrade_ExchangeChecksum(checksum).packet);
 
 
             // No reply is awaited for the checksum. The device is expected to drop off the bus
@@ -596,7 +596,7 @@ namespace jalreNor
 
 
 
-            CommandPacket(new Upgrade_Status(checksum).staff);
+            CommandPacket(new Upgrade_Status(checksum).packet);
 
 
             timer.SetMS(tmTimeOut);
@@ -633,72 +633,72 @@ namespace jalreNor
             /// packetNumber runs 1 to 5, one number per command type. Upgrade_EraseRom is 1 and
             /// Upgrade_GetVersion is 5.
             /// </summary>
-            public JObject staff = new JObject();
+            public JObject packet = new JObject();
             public Upgreade_EraseRom()
             {
-                staff.Add(new JProperty("source", "1111"));
-                staff.Add(new JProperty("destination", "2222"));
-                staff.Add(new JProperty("transaction", "Null"));
-                staff.Add(new JProperty("packetNumber", 1));
-                staff.Add(new JProperty("command", "Upgrade_EraseRom"));
-                staff.Add(new JProperty("action", "Null"));
+                packet.Add(new JProperty("source", "1111"));
+                packet.Add(new JProperty("destination", "2222"));
+                packet.Add(new JProperty("transaction", "Null"));
+                packet.Add(new JProperty("packetNumber", 1));
+                packet.Add(new JProperty("command", "Upgrade_EraseRom"));
+                packet.Add(new JProperty("action", "Null"));
 
             }
         }
         public class Upgrade_TransferBin
         {
-            public JObject staff = new JObject();
+            public JObject packet = new JObject();
             public Upgrade_TransferBin(int length)
             {
-                staff.Add(new JProperty("source", "1111"));
-                staff.Add(new JProperty("destination", "2222"));
-                staff.Add(new JProperty("transaction", "Null"));
-                staff.Add(new JProperty("packetNumber", 2));
-                staff.Add(new JProperty("command", "Upgrade_TransferBin"));
-                staff.Add(new JProperty("action", "Null"));
-                staff.Add(new JProperty("length", length));
+                packet.Add(new JProperty("source", "1111"));
+                packet.Add(new JProperty("destination", "2222"));
+                packet.Add(new JProperty("transaction", "Null"));
+                packet.Add(new JProperty("packetNumber", 2));
+                packet.Add(new JProperty("command", "Upgrade_TransferBin"));
+                packet.Add(new JProperty("action", "Null"));
+                packet.Add(new JProperty("length", length));
             }
         }
 
         public class Upgrade_ExchangeChecksum
         {
-            public JObject staff = new JObject();
+            public JObject packet = new JObject();
             public Upgrade_ExchangeChecksum(UInt16 checksum)
             {
-                staff.Add(new JProperty("source", "1111"));
-                staff.Add(new JProperty("destination", "2222"));
-                staff.Add(new JProperty("transaction", "Null"));
-                staff.Add(new JProperty("packetNumber", 3));
-                staff.Add(new JProperty("command", "Upgrade_ExchangeChecksum"));
-                staff.Add(new JProperty("action", "Null"));
-                staff.Add(new JProperty("checksum", checksum));
+                packet.Add(new JProperty("source", "1111"));
+                packet.Add(new JProperty("destination", "2222"));
+                packet.Add(new JProperty("transaction", "Null"));
+                packet.Add(new JProperty("packetNumber", 3));
+                packet.Add(new JProperty("command", "Upgrade_ExchangeChecksum"));
+                packet.Add(new JProperty("action", "Null"));
+                packet.Add(new JProperty("checksum", checksum));
             }
         }
         public class Upgrade_Status
         {
-            public JObject staff = new JObject();
+            public JObject packet = new JObject();
             public Upgrade_Status(UInt16 checksum)
             {
-                staff.Add(new JProperty("source", "1111"));
-                staff.Add(new JProperty("destination", "2222"));
-                staff.Add(new JProperty("transaction", "Null"));
-                staff.Add(new JProperty("packetNumber", 4));
-                staff.Add(new JProperty("command", "Upgrade_Status"));
-                staff.Add(new JProperty("action", "Null"));
+                packet.Add(new JProperty("source", "1111"));
+                packet.Add(new JProperty("destination", "2222"));
+                packet.Add(new JProperty("transaction", "Null"));
+                packet.Add(new JProperty("packetNumber", 4));
+                packet.Add(new JProperty("command", "Upgrade_Status"));
+                packet.Add(new JProperty("action", "Null"));
             }
         }
 
         public class Upgrade_GetVersion
         {
-            public JObject staff = new JObject();
+            public JObject packet = new JObject();
             public Upgrade_GetVersion()
             {
-                staff.Add(new JProperty("source", "1111"));
-                staff.Add(new JProperty("destination", "2222"));
-                staff.Add(new JProperty("transaction", "Null"));
-                staff.Add(new JProperty("packetNumber", 5));
-                staff.Add(new JProperty("command", "Common_GetFwVersion"));
-                staff.Add(new JProperty("action", "Null"));
+                packet.Add(new JProperty("source", "1111"));
+                packet.Add(new JProperty("destination", "2222"));
+                packet.Add(new JProperty("transaction", "Null"));
+                packet.Add(new JProperty("packetNumber", 5));
+                packet.Add(new JProperty("command", "Common_GetFwVersion"));
+                packet.Add(new JProperty("action", "Null"));
             }
         }
     }
