@@ -25,7 +25,7 @@ namespace jalreNor.Tests
     }
 
     [Collection("MyProcess")]
-    public class JobTests
+    public class MyProcessTests
     {
         static string BoardVersion()
         {
